@@ -20,6 +20,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
 
         Microsoft.VisualStudio.OLE.Interop.IServiceProvider fServiceProvider;
         IVsHierarchy fHierarchy;
+        ProjectInterface project_info;
 
         #endregion
 

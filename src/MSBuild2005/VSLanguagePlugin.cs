@@ -9,7 +9,7 @@ namespace ۍ
         public void Initialize(BranoMex.Oxygene.VisualStudio.Language.LanguageService plugin)
         {
             this.fPluginAdapter = plugin;
-            BranoMex.Oxygene.VisualStudio.Utilities.VSOxygeneCompilerFactory.CompilerType = typeof(OxygeneCompiler);
+            BranoMex.Oxygene.VisualStudio.Utilities.VSOxygeneCompilerFactory.CompilerType = typeof(OxygeneCompilerTaskProvider);
         }
 
         public void UnInitialize()

@@ -11,6 +11,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using BranoMex.Oxygene.Project;
 using BranoMex.Oxygene.VisualStudio.Build;
 using BranoMex.Oxygene.VisualStudio.Utilities;
+using ۍ;
 
 [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
 public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler, IVsBuildableProjectCfg
@@ -62,7 +63,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 	void BuildThreadProc(IVsOutputWindowPane aOWP)
 	{
 		fCFG.InitForThread(out fProject);
-		fReferenceXml = BuildHelper.GetReferenceXml(fProject);
+		fReferenceXml = ProjectBuilder.GetReferenceXml(fProject);
 		fProject.SetActiveConfiguration(fCFGName);
 		fBuildOutputWindowPane = aOWP;
 
@@ -70,7 +71,8 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 		lThread.SetApartmentState(ApartmentState.STA);
 		lThread.CurrentCulture   = Thread.CurrentThread.CurrentCulture;
 		lThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
-		lThread.Start();
+		fThreadActive = true;
+		ThreadHelper.Start(lThread);
 	}
 
 	void BuildThreadStart()
@@ -82,7 +84,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 
 			string lXml = fProject.SaveToXML();
 			BuildEvent[] lEvents;
-			lSuccess = BuildHelper.BuildProject(fProject.ProjectFileName,
+			lSuccess = ProjectBuilder.BuildProject(fProject.ProjectFileName,
 									 lXml,
 									 fCFGName,
 									 fBuildHitCount,
@@ -99,6 +101,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 		finally
 		{
 			BuildEnd(lSuccess);
+			fThreadActive = false;
 		}
 	}
 
@@ -187,7 +190,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 	{
 		string lXml = fProject.SaveToXML();
 		BuildEvent[] lEvents;
-		BuildHelper.BuildProject(fProject.ProjectFileName, lXml, fCFGName, false, aReferenceXml, null, "", out lEvents);
+		ProjectBuilder.BuildProject(fProject.ProjectFileName, lXml, fCFGName, false, aReferenceXml, null, "", out lEvents);
 	}
 
 	public bool IsDebugLaunchDisabled(string filename)
