@@ -9,6 +9,7 @@ namespace __n73de38c32621617561f6f8ad
 
 namespace __n78838bc52a1e5bbb2b7f5377
 {
+    using System;
     using System.Text.RegularExpressions;
     using BranoMex.Oxygene.VisualStudio.Utilities;
     using __n73de38c32621617561f6f8ad;
@@ -83,7 +84,12 @@ namespace __n78838bc52a1e5bbb2b7f5377
                 fDocument.Text = lText.Insert(aClassEnd, lIndent + aText + "\r\n");
             }
             else
-                fDocument.Text = lText.Insert(fImplementationEnd.Match(lText).Index, "\r\n" + aText + "\r\n");
+            {
+                Match lEnd = fImplementationEnd.Match(lText);
+                if (!lEnd.Success)
+                    throw new InvalidOperationException("The unit has no closing 'end.'");
+                fDocument.Text = lText.Insert(lEnd.Index, "\r\n" + aText + "\r\n");
+            }
         }
 
         public void EndUpdate(bool aCancel)
