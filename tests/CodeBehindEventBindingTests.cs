@@ -2,6 +2,7 @@ namespace Tests
 {
     using System;
     using System.IO;
+    using DevEnv;
     using Microsoft.Win32;
     using Xunit;
 
@@ -23,6 +24,27 @@ namespace Tests
                 Assert.Contains("\r\nmethod _Default.Button2_Click(sender: System.Object; e: System.EventArgs);\r\nbegin\r\n  \r\nend;\r\nend.", lText);
                 Assert.Equal("code window " + lFile + NL + "moved to " + lFile + " line 16 column 2" + NL, lProject.Run("show", lFile, Button, "Click", "Button2_Click"));
                 Assert.Equal("True" + NL, lProject.Run("exists", lFile, Button, "Click", "button2_click"));
+            }
+        }
+
+        [Fact]
+        public void CreateInAnOpenDocumentKeepsItsUnsavedEdits()
+        {
+            using (var lProject = new TestProject(""))
+            {
+                string lFile = lProject.PathOf(@"Code\Default.aspx.pas");
+                Host.Documents[lFile] = TestProject.CodeBehind.Replace("\nbegin\n", "\nbegin\n  Unsaved;\n");
+                try
+                {
+                    lProject.Run("create", lFile, "WebApp._Default", Button, "Click", "Button2_Click");
+                    Assert.Contains("  Unsaved;\nend;\n\r\nmethod _Default.Button2_Click(", Host.Documents[lFile]);
+                    Assert.Equal(TestProject.CodeBehind, File.ReadAllText(lFile));
+                    Assert.EndsWith(" line 17 column 2" + NL, lProject.Run("show", lFile, Button, "Click", "Button2_Click"));
+                }
+                finally
+                {
+                    Host.Documents.Remove(lFile);
+                }
             }
         }
 

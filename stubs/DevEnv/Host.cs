@@ -5,6 +5,7 @@ namespace DevEnv
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Runtime.InteropServices;
     using System.Threading;
     using Microsoft.VisualStudio;
     using Microsoft.VisualStudio.Shell;
@@ -26,6 +27,9 @@ namespace DevEnv
         readonly ManualResetEvent fOutputWritten = new ManualResetEvent(false);
         IVsTaskProvider fTaskProvider;
 
+        // The editor's open documents and their text, unsaved edits included; they stay open from one Host to the next.
+        public static readonly Dictionary<string, string> Documents = new Dictionary<string, string>();
+
         public Host(string aProjectFile, TextWriter aOut)
         {
             fOut = TextWriter.Synchronized(aOut);
@@ -36,7 +40,8 @@ namespace DevEnv
             Package.Services[typeof(SVsTextManager)] = VsObject.Create<IVsTextManager>(new Members {
                 ["NavigateToLineAndColumn"] = a => Print("moved to {0} line {1} column {2}", VsObject.TagOf(a[0]), a[2], a[3]) });
             Package.Services[typeof(SVsUIShellOpenDocument)] = VsObject.Create<IVsUIShellOpenDocument>(new Members {
-                ["OpenDocumentViaProject"] = a => { a[5] = OpenFrame((string)a[0]); return VSConstants.S_OK; } });
+                ["OpenDocumentViaProject"] = a => { a[5] = OpenFrame((string)a[0]); return VSConstants.S_OK; },
+                ["IsDocumentOpen"] = a => { a[8] = Documents.ContainsKey((string)a[2]) ? 1 : 0; a[7] = OpenFrame((string)a[2]); return VSConstants.S_OK; } });
             Package.Services[typeof(SVsFileChangeEx)] = VsObject.Create<IVsFileChangeEx>(new Members {
                 ["SyncFile"] = a => Print("reloaded {0}", a[0]) });
             Package.Services[typeof(SVsTaskList)] = VsObject.Create<IVsTaskList>(new Members {
@@ -113,10 +118,22 @@ namespace DevEnv
 
         IVsWindowFrame OpenFrame(string aFileName)
         {
-            var lTextLines = VsObject.Create<IVsTextLines>(new Members(), aFileName);
+            var lTextLines = VsObject.Create<IVsTextLines>(new Members {
+                ["GetLastLineIndex"] = a => { string lText = Documents[aFileName]; a[0] = lText.Split('\n').Length - 1; a[1] = lText.Length - Offset(lText, (int)a[0], 0); return VSConstants.S_OK; },
+                ["GetLineText"] = a => { string lText = Documents[aFileName]; a[4] = lText.Substring(Offset(lText, (int)a[0], (int)a[1]), Offset(lText, (int)a[2], (int)a[3]) - Offset(lText, (int)a[0], (int)a[1])); return VSConstants.S_OK; },
+                ["ReplaceLines"] = a => { string lText = Documents[aFileName]; int lStart = Offset(lText, (int)a[0], (int)a[1]);
+                    Documents[aFileName] = lText.Remove(lStart, Offset(lText, (int)a[2], (int)a[3]) - lStart).Insert(lStart, Marshal.PtrToStringUni((IntPtr)a[4], (int)a[5])); return VSConstants.S_OK; } }, aFileName);
             return VsObject.Create<IVsWindowFrame>(new Members {
                 ["GetProperty"] = a => { a[1] = lTextLines; return VSConstants.S_OK; },
                 ["Show"] = a => Print("code window {0}", aFileName) });
+        }
+
+        static int Offset(string aText, int aLine, int aIndex)
+        {
+            int lOffset = 0;
+            for (int i = 0; i < aLine; i++)
+                lOffset = aText.IndexOf('\n', lOffset) + 1;
+            return lOffset + aIndex;
         }
 
         // Visual Studio builds a .vcproj without MSBuild; other projects of the solution with it.

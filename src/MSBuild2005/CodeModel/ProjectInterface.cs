@@ -54,7 +54,7 @@ namespace ڄ
         {
             foreach (string lFile in fSourceFiles.Where(File.Exists))
             {
-                string lText = File.ReadAllText(lFile);
+                string lText = new TextBufferProvider(lFile, null).Text;
                 foreach (Match lMethod in fMethodImplementation.Matches(lText))
                     yield return new KeyValuePair<string, Match>(lText, lMethod);
             }
