@@ -120,7 +120,8 @@ namespace DevEnv
         {
             var lTextLines = VsObject.Create<IVsTextLines>(new Members {
                 ["GetLastLineIndex"] = a => { string lText = Documents[aFileName]; a[0] = lText.Split('\n').Length - 1; a[1] = lText.Length - Offset(lText, (int)a[0], 0); return VSConstants.S_OK; },
-                ["GetLineText"] = a => { string lText = Documents[aFileName]; a[4] = lText.Substring(Offset(lText, (int)a[0], (int)a[1]), Offset(lText, (int)a[2], (int)a[3]) - Offset(lText, (int)a[0], (int)a[1])); return VSConstants.S_OK; },
+                ["GetLineText"] = a => { string lText = Documents[aFileName]; int lStart = Offset(lText, (int)a[0], (int)a[1]);
+                    a[4] = lText.Substring(lStart, Offset(lText, (int)a[2], (int)a[3]) - lStart); return VSConstants.S_OK; },
                 ["ReplaceLines"] = a => { string lText = Documents[aFileName]; int lStart = Offset(lText, (int)a[0], (int)a[1]);
                     Documents[aFileName] = lText.Remove(lStart, Offset(lText, (int)a[2], (int)a[3]) - lStart).Insert(lStart, Marshal.PtrToStringUni((IntPtr)a[4], (int)a[5])); return VSConstants.S_OK; } }, aFileName);
             return VsObject.Create<IVsWindowFrame>(new Members {
