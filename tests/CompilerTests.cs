@@ -8,7 +8,7 @@ namespace Tests
     using Xunit;
     using BranoMex.Oxygene.VisualStudio.Utilities;
     using DevEnv;
-    using ۍ;
+    using BranoMex.Oxygene.MSBuild;
 
     public class CompilerTests
     {

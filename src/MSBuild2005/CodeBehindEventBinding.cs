@@ -10,7 +10,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     using __n73de38c32621617561f6f8ad;
     using __n78838bc52a1e5bbb2b7f5377;
     using ڄ;
-    using ۍ;
+    using BranoMex.Oxygene.MSBuild;
 
     [Guid("2654B7D3-0086-4846-8545-B776C40D9C07")]
     [ComVisible(true)]

@@ -1,4 +1,4 @@
-namespace ۍ
+namespace BranoMex.Oxygene.MSBuild
 {
     public class VSLanguagePlugin: BranoMex.Oxygene.VisualStudio.Language.ILanguagePlugin
     {

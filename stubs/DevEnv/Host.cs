@@ -14,7 +14,7 @@ namespace DevEnv
     using Microsoft.Win32;
     using BranoMex.Oxygene.VisualStudio.Language;
     using ڄ;
-    using ۍ;
+    using BranoMex.Oxygene.MSBuild;
 
     public class Host : IDisposable
     {

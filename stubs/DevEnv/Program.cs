@@ -6,7 +6,7 @@ namespace DevEnv
     using System.Collections.Specialized;
     using System.IO;
     using BranoMex.Oxygene.VisualStudio.Utilities;
-    using ۍ;
+    using BranoMex.Oxygene.MSBuild;
 
     public static class Program
     {

@@ -1,4 +1,4 @@
-namespace ۍ
+namespace BranoMex.Oxygene.MSBuild
 {
     using System;
     using System.IO;

@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using BranoMex.Oxygene.Project;
 using BranoMex.Oxygene.VisualStudio.Build;
 using BranoMex.Oxygene.VisualStudio.Utilities;
-using ۍ;
+using BranoMex.Oxygene.MSBuild;
 
 [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
 public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler, IVsBuildableProjectCfg
