@@ -7,9 +7,9 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     using Microsoft.VisualStudio.Shell.Interop;
     using Microsoft.VisualStudio.TextManager.Interop;
     using Microsoft.VisualStudio.Web.Application;
-    using __n73de38c32621617561f6f8ad;
-    using __n78838bc52a1e5bbb2b7f5377;
-    using ڄ;
+    using BranoMex.Oxygene.Editor.Hosting;
+    using BranoMex.Oxygene.Editor;
+    using BranoMex.Oxygene.CodeModel;
     using BranoMex.Oxygene.MSBuild;
 
     [Guid("2654B7D3-0086-4846-8545-B776C40D9C07")]

@@ -7,7 +7,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     using Microsoft.VisualStudio.Shell;
     using Microsoft.VisualStudio.Shell.Interop;
     using Microsoft.VisualStudio.TextManager.Interop;
-    using __n73de38c32621617561f6f8ad;
+    using BranoMex.Oxygene.Editor.Hosting;
 
     public class TextBufferProvider : IDocumentHost
     {

@@ -13,7 +13,7 @@ namespace DevEnv
     using Microsoft.VisualStudio.TextManager.Interop;
     using Microsoft.Win32;
     using BranoMex.Oxygene.VisualStudio.Language;
-    using ڄ;
+    using BranoMex.Oxygene.CodeModel;
     using BranoMex.Oxygene.MSBuild;
 
     public class Host : IDisposable

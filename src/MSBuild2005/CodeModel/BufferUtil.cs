@@ -1,4 +1,4 @@
-namespace __n73de38c32621617561f6f8ad
+namespace BranoMex.Oxygene.Editor.Hosting
 {
     public interface IDocumentHost
     {
@@ -7,12 +7,12 @@ namespace __n73de38c32621617561f6f8ad
     }
 }
 
-namespace __n78838bc52a1e5bbb2b7f5377
+namespace BranoMex.Oxygene.Editor
 {
     using System;
     using System.Text.RegularExpressions;
     using BranoMex.Oxygene.VisualStudio.Utilities;
-    using __n73de38c32621617561f6f8ad;
+    using BranoMex.Oxygene.Editor.Hosting;
 
     public enum HandlerInsertMode { Append }
 

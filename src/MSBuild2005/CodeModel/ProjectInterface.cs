@@ -1,4 +1,4 @@
-namespace ڄ
+namespace BranoMex.Oxygene.CodeModel
 {
     using System;
     using System.Collections.Generic;
