@@ -12,7 +12,6 @@ namespace DevEnv
     using Microsoft.VisualStudio.Shell.Interop;
     using BranoMex.Oxygene.Project;
     using BranoMex.Oxygene.VisualStudio.Utilities;
-    using __n0c8b4831f624a029dfbe30d4;
 
     public class OxygeneProject : IOxygeneProject
     {

@@ -41,11 +41,6 @@ namespace BranoMex.Oxygene.Project
         void SetActiveConfiguration(string aName);
         string SaveToXML();
     }
-}
-
-namespace __n0c8b4831f624a029dfbe30d4
-{
-    using BranoMex.Oxygene.Project;
 
     public class ProjectReference : IOxygeneProjectReference
     {

@@ -9,7 +9,6 @@ namespace BranoMex.Oxygene.MSBuild
     using BranoMex.Oxygene.Project;
     using BranoMex.Oxygene.VisualStudio.Build;
     using BranoMex.Oxygene.VisualStudio.Utilities;
-    using __n0c8b4831f624a029dfbe30d4;
 
     public class ProjectBuilder
     {
