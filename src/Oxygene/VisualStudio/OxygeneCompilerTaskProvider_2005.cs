@@ -20,7 +20,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 
 	IVsOutputWindowPane fBuildOutputWindowPane;
 	string fReferenceXml;
-	bool fBuildHitCount;
+	bool fRebuildAll;
 	ArrayList fBuildStatusCallbacks;
 	bool fThreadActive;
 	OxygeneCompilerCFGAbstract fCFG;
@@ -87,7 +87,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 			lSuccess = ProjectBuilder.BuildProject(fProject.ProjectFileName,
 									 lXml,
 									 fCFGName,
-									 fBuildHitCount,
+									 fRebuildAll,
 									 fReferenceXml,
 									 fBuildOutputWindowPane,
 									 "",
@@ -261,7 +261,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 
 	public int StartBuild(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions) {
 		if(BuildBegin()) {
-			fBuildHitCount = ((dwOptions & 1u)!=0);
+			fRebuildAll = ((dwOptions & 1u)!=0);
 			BuildThreadProc(pIVsOutputWindowPane);
 		}
 		return VSConstants.S_OK;
