@@ -116,12 +116,12 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 			if(aEvents[I] is BuildErrorEvent) lPriority = VSTASKPRIORITY.TP_HIGH;
 			else if(aEvents[I] is BuildWarningEvent) lPriority = VSTASKPRIORITY.TP_NORMAL;
 			else lPriority = VSTASKPRIORITY.TP_LOW;
-			var lNewTP = new NotificationTaskItem(this, (MARKERTYPE)4, true,
+			var lNewTP = new NotificationTaskItem(this, MARKERTYPE.MARKER_COMPILE_ERROR, true,
 												lPriority, lEvt.LineNumber, lEvt.CharPosition, lEvt.LineNumberEnd, lEvt.CharPositionEnd,
 												lPTDesc, false,
 												lEvt.FileName,
 												null,
-												(VSTASKCATEGORY)10,
+												VSTASKCATEGORY.CAT_BUILDCOMPILE,
 												1,
 												"oxygene.compiler.error",
 												fProject.ProjectFileName, false);
@@ -261,7 +261,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 
 	public int StartBuild(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions) {
 		if(BuildBegin()) {
-			fRebuildAll = ((dwOptions & 1u)!=0);
+			fRebuildAll = ((dwOptions & VSConstants.VS_BUILDABLEPROJECTCFGOPTS_REBUILD)!=0);
 			BuildThreadProc(pIVsOutputWindowPane);
 		}
 		return VSConstants.S_OK;
