@@ -5,7 +5,6 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities.Properties
     using System.Diagnostics;
     using System.ComponentModel;
     using System.CodeDom.Compiler;
-    using System.Runtime.InteropServices;
     using System.Drawing;
     using System.Globalization;
 
@@ -18,7 +17,6 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities.Properties
     // with the /str option, or rebuild your VS project.
     [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
     [DebuggerNonUserCode()]
-    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal class Resources {
         private static ResourceManager resourceMan;
         

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualStudio;
@@ -13,7 +12,6 @@ using BranoMex.Oxygene.VisualStudio.Build;
 using BranoMex.Oxygene.VisualStudio.Utilities;
 using BranoMex.Oxygene.MSBuild;
 
-[StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
 public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler, IVsBuildableProjectCfg
 {
 	static readonly Guid fProviderGuid;
