@@ -229,7 +229,7 @@ public class OxygeneCompilerTaskProvider : TaskProviderBase, IVSOxygeneCompiler,
 		return VSConstants.S_OK;
 	}
 
-	public int get_ProjectCfg(out Microsoft.VisualStudio.Shell.Interop.IVsProjectCfg ppCfg) {
+	public int get_ProjectCfg(out IVsProjectCfg ppCfg) {
 		ppCfg = (IVsProjectCfg)fCFG;
 		return VSConstants.S_OK;
 	}
