@@ -7,7 +7,6 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     using Microsoft.VisualStudio.Shell.Interop;
     using Microsoft.VisualStudio.TextManager.Interop;
     using Microsoft.VisualStudio.Web.Application;
-    using BranoMex.Oxygene.Editor.Hosting;
     using BranoMex.Oxygene.Editor;
     using BranoMex.Oxygene.CodeModel;
     using BranoMex.Oxygene.MSBuild;
@@ -246,7 +245,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
                     pcszEventOwnerTypeName, pcszEventName
                     );
 
-                BufferUtil buffer = new BufferUtil((IDocumentHost)new TextBufferProvider(pcszFilePath, fHierarchy));
+                BufferUtil buffer = new BufferUtil(new TextBufferProvider(pcszFilePath, fHierarchy));
                 HandlerSignature class_info = (HandlerSignature)buffer.Document.FindClass(class_name);
 
                 string signature = project_info.GetHandlerSignature(handler_return_type);
@@ -255,7 +254,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
                 string code = string.Format("method {0}.{1}{2};\r\nbegin\r\n  \r\nend;",
                  class_name, pcszHandlerName, signature);
 
-                buffer.BeginUpdate((EventMethodInfo)class_info);
+                buffer.BeginUpdate(class_info);
                 try {
                     buffer.UpdateCode(member, true, code, false, HandlerInsertMode.Append, false);
                 } finally {
