@@ -34,10 +34,10 @@ namespace BranoMex.Oxygene.MSBuild
 
                     IVsHierarchy hier;
                     if (ErrorHandler.Succeeded(solution.GetProjectOfGuid(ref project_guid, out hier))) {
-                        var project2 = hier as IVsProjectBuildSystem;
-                        if (project2 != null) {
+                        var build_system = hier as IVsProjectBuildSystem;
+                        if (build_system != null) {
                             uint buildSystemKind;
-                            if (ErrorHandler.Succeeded(project2.GetBuildSystemKind(out buildSystemKind))) {
+                            if (ErrorHandler.Succeeded(build_system.GetBuildSystemKind(out buildSystemKind))) {
                                 can_insert = buildSystemKind == MSBuildSystemKind;
                             }
                         }
