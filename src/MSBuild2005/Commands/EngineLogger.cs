@@ -39,7 +39,7 @@ namespace BranoMex.Oxygene.MSBuild
                         result.Append(line);
                     }
                     if (column > 0) {
-                        result.AppendFormat("{0}{1}", ",", column);
+                        result.AppendFormat(",{0}", column);
                     }
                     result.Append(")");
                 }
