@@ -98,7 +98,7 @@ namespace DevEnv
             }
             else
             {
-                lConfiguration.StartBuild(Pane, aCommand == "rebuild" ? 1u : 0u);
+                lConfiguration.StartBuild(Pane, aCommand == "rebuild" ? VSConstants.VS_BUILDABLEPROJECTCFGOPTS_REBUILD : 0u);
                 if (aCommand == "cancel")
                 {
                     fOutputWritten.WaitOne(10000);
